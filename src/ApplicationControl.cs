@@ -144,6 +144,10 @@ public class ApplicationControl : Panel
 
 	public void SetWindowFree(IntPtr hWnd)
 	{
+		SetWindowLongPtr(hWnd, GWL_STYLE, previousStyle);
+		SetParent(hWnd, IntPtr.Zero);
+		isBreakout = true;
+		ShowWindow(hWnd, SW_SHOWNORMAL);
 	}
 
 	//

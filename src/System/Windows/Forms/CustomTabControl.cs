@@ -914,7 +914,7 @@ namespace System.Windows.Forms
                      Application.DoEvents();
 
                      System.Collections.ArrayList windows = new System.Collections.ArrayList();
-                     windows = NativeMethods.GetAllWindows(BEHandle);
+                     windows = GetAllWindows(BEHandle);
                      // Shortcuts act only when the foreground window is this shell's main window
                      // or one of its child windows. The main handle goes first because
                      // EnumChildWindows reports children only.
@@ -1210,7 +1210,7 @@ namespace System.Windows.Forms
 
       public void CloseAllTabs()
       {
-         foreach (TabPage tp in this.TabPages)
+         foreach (TabPage tp in new ArrayList(this.TabPages))
          {
             this.TabPages.Remove(tp);
             tp.Dispose();
@@ -2527,7 +2527,7 @@ namespace System.Windows.Forms
 
       private void deleteTabToolStripMenuItem_Click(object sender, EventArgs e)
       {
-         foreach (TabPage tp in TabPages)
+         foreach (TabPage tp in new ArrayList(TabPages))
          {
             CheckBox cb = tp.Controls.Find("cbSelected", true)[0] as CheckBox;
             if (cb.Checked == true && TabPages.Count > 2 && tp.Text != "")
@@ -2561,7 +2561,7 @@ namespace System.Windows.Forms
 
       private void tabBreakoutToolStripMenuItem_Click(object sender, EventArgs e)
       {
-         foreach (TabPage tp in TabPages)
+         foreach (TabPage tp in new ArrayList(TabPages))
          {
             CheckBox cb = tp.Controls.Find("cbSelected", true)[0] as CheckBox;
             if (cb.Checked == true && TabPages.Count > 2)
@@ -2578,7 +2578,7 @@ namespace System.Windows.Forms
 
       public void tabBreakoutAll()
       {
-         foreach (TabPage tp in TabPages)
+         foreach (TabPage tp in new ArrayList(TabPages))
          {
             if ((TabPages.Count > 1) && (tp.Text.Length != 0))
             {
