@@ -8,6 +8,7 @@
 #include <X11/Xutil.h>
 #include <dirent.h>
 #include <string.h>
+#include <unistd.h>
 
 static void draw(Display *d, Window w, const char *path)
 {
@@ -35,9 +36,17 @@ int main(int argc, char **argv)
 	XClassHint hint = { "CabinetWClass", "CabinetWClass" };
 	Atom del;
 	Window w;
+	long skip;
 
 	if (!d)
 		return 1;
+	/* Windows does not give a new window the handle of one just closed, and the program keeps
+	 * the handles it has seen. An X server gives a new client the ids of the last one to leave,
+	 * so this window's id is taken at an offset from the process id. */
+	for (skip = getpid() % 4096; skip > 0; skip--) {
+		XAllocID(d);
+		XNoOp(d);
+	}
 	w = XCreateSimpleWindow(d, DefaultRootWindow(d), 0, 0, 640, 480, 0,
 		BlackPixel(d, DefaultScreen(d)), WhitePixel(d, DefaultScreen(d)));
 	XSetClassHint(d, w, &hint);

@@ -98,26 +98,36 @@ static int window_matches(Window w, const char *cls, const char *title)
 	return ok;
 }
 
+static int has_wm_state(Window w)
+{
+	Atom type = None;
+	int format;
+	unsigned long n, after;
+	unsigned char *data = NULL;
+
+	XGetWindowProperty(dpy, w, XInternAtom(dpy, "WM_STATE", False), 0, 0, False, AnyPropertyType,
+		&type, &format, &n, &after, &data);
+	if (data)
+		XFree(data);
+	return type != None;
+}
+
 /* A top-level window as the program knows it: the window itself, or, inside a window
- * manager's frame, the first window below it that has a WM_CLASS. */
+ * manager's frame, the child that the window manager gave WM_STATE. */
 static Window client_of(Window w)
 {
-	XClassHint hint = { NULL, NULL };
-	Window root, parent, *kids, found = None;
+	Window root, parent, *kids, found = w;
 	unsigned int i, n;
 
-	if (XGetClassHint(dpy, w, &hint)) {
-		XFree(hint.res_name);
-		XFree(hint.res_class);
+	if (has_wm_state(w) || !XQueryTree(dpy, w, &root, &parent, &kids, &n))
 		return w;
+	for (i = 0; i < n && found == w; i++) {
+		if (has_wm_state(kids[i]))
+			found = kids[i];
 	}
-	if (!XQueryTree(dpy, w, &root, &parent, &kids, &n))
-		return None;
-	for (i = 0; i < n && found == None; i++)
-		found = client_of(kids[i]);
 	if (kids)
 		XFree(kids);
-	return found == None ? w : found;
+	return found;
 }
 
 static void collect_descendants(Window w, Window **list, unsigned int *count, unsigned int *room)
