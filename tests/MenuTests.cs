@@ -1,0 +1,135 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+/// <summary>
+/// The tab menu, the keys the key thread watches, and dragging onto the tabs.
+/// </summary>
+[Collection("Shell")]
+public class MenuTests
+{
+	private readonly Shell shell;
+
+	public MenuTests(Shell shell)
+	{
+		this.shell = shell;
+		shell.Reset();
+	}
+
+	[Fact]
+	public void CloseSelectedTabsRecordsThemAndRestoreReopensTheNewest()
+	{
+		string first = Shell.Unique("close"), second = Shell.Unique("close"), kept = Shell.Unique("kept");
+		shell.Open(first);
+		shell.Open(second);
+		shell.Open(kept);
+		shell.Click(shell.OnTab(1, 8), 1, null);
+		shell.Click(shell.OnTab(2, 8), 1, "ctrl");
+
+		shell.Menu(1, tabs => tabs.deleteTabToolStripMenuItem);
+		Assert.Equal(new[] { shell.StartPage.Text, kept, "" }, shell.Texts());
+		Assert.Equal(new object[] { first, second }, Form1.arClosedPaths.ToArray());
+		Shell.WaitFor(() => !Shell.ExplorerRunning(first) && !Shell.ExplorerRunning(second), "the closed tabs' explorers to end");
+
+		shell.Menu(1, tabs => tabs.restoreTabToolStripMenuItem);
+		Shell.WaitFor(() => shell.Page(second) != null, "the restored tab");
+		Assert.Equal(new object[] { first }, Form1.arClosedPaths.ToArray());
+	}
+
+	[Fact]
+	public void SortSelectedTabsSortsByTextAndKeepsTheLastPageLast()
+	{
+		shell.Open("/tmp/tabshell-sort-c");
+		shell.Open("/tmp/tabshell-sort-a");
+		shell.Open("/tmp/tabshell-sort-b");
+
+		shell.Menu(1, tabs => tabs.sortTabToolStripMenuItem);
+		string[] texts = shell.Texts();
+		Assert.Equal(texts.Take(4).OrderBy(text => text, StringComparer.CurrentCulture), texts.Take(4));
+		Assert.Equal("", texts[4]);
+		Assert.True(shell.Form.windowsThreadEnabled);
+	}
+
+	[Fact]
+	public void BreakoutPutsTheWindowBackOnTheDesktopForGood()
+	{
+		string path = Shell.Unique("free");
+		TabPage page = shell.Open(path);
+		ApplicationControl hosted = shell.On(() => Shell.Hosted(page));
+		shell.Click(shell.OnTab(1, 8), 1, null);
+
+		shell.Menu(1, tabs => tabs.tabBreakoutToolStripMenuItem);
+		Assert.Null(shell.Page(path));
+		Assert.Equal(IntPtr.Zero, Shell.GetParent(hosted.appWin));
+		Assert.Equal(hosted.PreviousStyle, Shell.GetWindowLong(hosted.appWin, Shell.GWL_STYLE));
+		Assert.True(shell.Form.windowsThreadEnabled);
+		Thread.Sleep(2 * shell.Form.windowsThreadMaxPause);
+		Assert.Null(shell.Page(path));
+		Assert.Contains(hosted.appWin, Shell.TopLevelExplorers());
+	}
+
+	[Fact]
+	public void CtrlBOpensATabAndBreaksItOut()
+	{
+		int count = shell.On(() => shell.Tabs.TabCount);
+		var before = Shell.TopLevelExplorers();
+		shell.Hold("ctrl+b");
+		Shell.WaitFor(() => Shell.TopLevelExplorers().Except(before).Any(), "the broken-out window");
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.TabCount) == count, "the tab to go");
+		IntPtr hWnd = Shell.TopLevelExplorers().Except(before).Single();
+		Assert.Contains(hWnd, ApplicationControl.WindowHandles.Cast<IntPtr>());
+		Assert.True(shell.Form.windowsThreadEnabled);
+	}
+
+	[Fact]
+	public void AltLeftAndAltRightStayWithinTheFirstAndTheOneBeforeTheLast()
+	{
+		shell.Open(Shell.Unique("left"));
+		shell.Open(Shell.Unique("right"));
+
+		shell.On(() => shell.Tabs.SelectedIndex = 1);
+		shell.Hold("alt+Left");
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.SelectedIndex) == 0, "Alt+Left");
+		shell.On(() => shell.Tabs.SelectedIndex = 1);
+		shell.Hold("alt+Right");
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.SelectedIndex) == 2, "Alt+Right");
+		Thread.Sleep(300);
+		Assert.Equal(2, shell.On(() => shell.Tabs.SelectedIndex));
+	}
+
+	[Fact]
+	public void APageDroppedOnTheLastGoesBeforeItAndAFileDraggedOverATabSelectsIt()
+	{
+		TabPage a = shell.Open(Shell.Unique("a"));
+		TabPage b = shell.Open(Shell.Unique("b"));
+		TabPage c = shell.Open(Shell.Unique("c"));
+		TabPage last = shell.On(() => shell.Tabs.TabPages[4]);
+
+		Cursor.Position = shell.OnTab(4, 8);
+		Drag("OnDragDrop", new DataObject(a));
+		Assert.Equal(new[] { shell.StartPage, b, c, a, last }, shell.On(() => shell.Tabs.TabPages.Cast<TabPage>().ToArray()));
+		Assert.Equal(a, shell.On(() => shell.Tabs.SelectedTab));
+
+		Cursor.Position = shell.OnTab(1, 8);
+		DataObject file = new DataObject(DataFormats.FileDrop, new[] { "/tmp" });
+		Assert.Equal(DragDropEffects.Copy, Drag("OnDragOver", file));
+		Assert.Equal(b, shell.On(() => shell.Tabs.SelectedTab));
+		Cursor.Position = shell.OnTab(4, 8);
+		Assert.Equal(DragDropEffects.None, Drag("OnDragOver", file));
+	}
+
+	/// <summary>
+	/// What the control does when the drag reaches it at the pointer.
+	/// </summary>
+	private DragDropEffects Drag(string handler, IDataObject data)
+	{
+		DragEventArgs e = new DragEventArgs(data, 0, Cursor.Position.X, Cursor.Position.Y, DragDropEffects.All, DragDropEffects.None);
+		MethodInfo method = typeof(CustomTabControl).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic);
+		shell.On(() => method.Invoke(shell.Tabs, new object[] { e }));
+		return e.Effect;
+	}
+}
