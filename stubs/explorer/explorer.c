@@ -35,7 +35,9 @@ int main(int argc, char **argv)
 	Display *d = XOpenDisplay(NULL);
 	XClassHint hint = { "CabinetWClass", "CabinetWClass" };
 	Atom del;
-	Window w;
+	Window w, root, child;
+	int x = 0, y = 0, wx, wy;
+	unsigned int mask;
 	long skip;
 
 	if (!d)
@@ -47,7 +49,10 @@ int main(int argc, char **argv)
 		XAllocID(d);
 		XNoOp(d);
 	}
-	w = XCreateSimpleWindow(d, DefaultRootWindow(d), 0, 0, 640, 480, 0,
+	/* The window opens beside the pointer, not under it: Mono follows the modifier keys from the
+	 * key events it is sent, and a key let go over this window would never reach it. */
+	XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &mask);
+	w = XCreateSimpleWindow(d, DefaultRootWindow(d), x + 1, y + 1, 640, 480, 0,
 		BlackPixel(d, DefaultScreen(d)), WhitePixel(d, DefaultScreen(d)));
 	XSetClassHint(d, w, &hint);
 	XStoreName(d, w, path);
