@@ -7,7 +7,6 @@ namespace System.Windows.Forms
    /// <summary>
    /// Draws the tabs of a CustomTabControl: their outline, colours and closer.
    /// </summary>
-   [ToolboxItem(false)]
    public class TabStyleProvider : Component
    {
       private CustomTabControl m_TabControl;
