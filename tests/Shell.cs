@@ -19,7 +19,7 @@ public class ShellCollection : ICollectionFixture<Shell>
 /// The real Form1, started once on a UI thread of its own, as Program.Main starts it: the
 /// stand-ins from the output folder on PATH and the favourites file in a folder of the tests'.
 /// </summary>
-public class Shell
+public class Shell : IDisposable
 {
 	public const int GWL_STYLE = -16;
 	public const uint WM_CLOSE = 0x0010;
@@ -60,6 +60,11 @@ public class Shell
 		ui.Start();
 		shown.WaitOne();
 		WaitFor(() => (StartPage = Page(Settings.Default.strFirstPath)) != null, "the first tab");
+	}
+
+	public void Dispose()
+	{
+		Directory.Delete(ConfigHome, true);
 	}
 
 	public CustomTabControl Tabs
