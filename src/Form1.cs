@@ -77,6 +77,13 @@ public class Form1 : Form
 		RunExec(theExe[0].ToString(), Settings.Default.strFirstPath, true);
 	}
 
+	protected override void OnFormClosed(FormClosedEventArgs e)
+	{
+		// The tabs close while the message loop still runs: their hosted windows get WM_CLOSE.
+		tabControl1.CloseAllTabs();
+		base.OnFormClosed(e);
+	}
+
 	protected override void OnResize(EventArgs e)
 	{
 		windowsThreadSleeping = WindowState == FormWindowState.Minimized;
@@ -122,18 +129,25 @@ public class Form1 : Form
 	/// </summary>
 	private void WindowsThread()
 	{
-		while (true)
+		try
 		{
-			int pause = windowsThreadMaxPause;
-			if (windowsThreadEnabled && !windowsThreadSleeping)
+			while (true)
 			{
-				foreach (IntPtr hWnd in FindExplorerWindows())
-					this.Invoke(new Action<IntPtr>(AdoptWindow), hWnd);
-				double sinceAdoption = (DateTime.Now - lastAdoption).TotalMilliseconds;
-				this.Invoke((MethodInvoker)delegate { lblBrakes.Text = sinceAdoption.ToString(); });
-				pause = Math.Min(Math.Max((int)((int)sinceAdoption * .1f), windowsThreadMinPause), windowsThreadMaxPause);
+				int pause = windowsThreadMaxPause;
+				if (windowsThreadEnabled && !windowsThreadSleeping)
+				{
+					foreach (IntPtr hWnd in FindExplorerWindows())
+						this.Invoke(new Action<IntPtr>(AdoptWindow), hWnd);
+					double sinceAdoption = (DateTime.Now - lastAdoption).TotalMilliseconds;
+					this.Invoke((MethodInvoker)delegate { lblBrakes.Text = sinceAdoption.ToString(); });
+					pause = Math.Min(Math.Max((int)((int)sinceAdoption * .1f), windowsThreadMinPause), windowsThreadMaxPause);
+				}
+				Thread.Sleep(pause);
 			}
-			Thread.Sleep(pause);
+		}
+		catch (InvalidOperationException)
+		{
+			// Invoke fails once the window has closed: the thread ends with it.
 		}
 	}
 
