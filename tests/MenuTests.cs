@@ -78,8 +78,8 @@ public class MenuTests
 		int count = shell.On(() => shell.Tabs.TabCount);
 		var before = Shell.TopLevelExplorers();
 		shell.Hold("ctrl+b");
-		Shell.WaitFor(() => Shell.TopLevelExplorers().Except(before).Any(), "the broken-out window");
-		Shell.WaitFor(() => shell.On(() => shell.Tabs.TabCount) == count, "the tab to go");
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.TabCount) == count + 1, "Ctrl+B's tab");
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.TabCount) == count, "the tab to break out");
 		IntPtr hWnd = Shell.TopLevelExplorers().Except(before).Single();
 		Assert.Contains(hWnd, ApplicationControl.WindowHandles.Cast<IntPtr>());
 		Assert.True(shell.Form.windowsThreadEnabled);
