@@ -208,6 +208,12 @@ public class Form1 : Form
 	/// </summary>
 	public void tabBreakout(int index, bool threadPaused)
 	{
+		// Ctrl+B calls this from the key thread: Mono's controls change on the UI thread only.
+		if (InvokeRequired)
+		{
+			this.Invoke(new Action<int, bool>(tabBreakout), index, threadPaused);
+			return;
+		}
 		if (!threadPaused)
 			BeforeTabBreakout();
 		TabPage page = tabControl1.TabPages[index];
