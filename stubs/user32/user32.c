@@ -204,17 +204,22 @@ HWND GetParent(HWND hwnd)
 
 intptr_t SendMessage(HWND hwnd, int msg, intptr_t wParam, intptr_t lParam)
 {
-	MonoObject *tabs;
+	MonoObject *tabs, *count, *rect;
 	POINT *pt = (POINT *)lParam;
-	int i, count;
+	int i;
 
 	if (msg != TCM_HITTEST || (tabs = control_from_handle(hwnd)) == NULL)
 		return 0;
-	/* Mono's TabControl has no native part: its own TabCount and GetTabRect answer. */
-	count = *(int *)mono_object_unbox(invoke("TabControl", "get_TabCount", 0, tabs, NULL));
-	for (i = 0; i < count; i++) {
+	/* Mono's TabControl has no native part: its own TabCount and GetTabRect answer. A call that
+	 * throws (a page gone meanwhile) gives no object, and no tab. */
+	if ((count = invoke("TabControl", "get_TabCount", 0, tabs, NULL)) == NULL)
+		return -1;
+	for (i = 0; i < *(int *)mono_object_unbox(count); i++) {
 		void *args[1] = { &i };
-		int *r = mono_object_unbox(invoke("TabControl", "GetTabRect", 1, tabs, args));
+		int *r;
+		if ((rect = invoke("TabControl", "GetTabRect", 1, tabs, args)) == NULL)
+			return -1;
+		r = mono_object_unbox(rect);
 		if (pt->x >= r[0] && pt->x < r[0] + r[2] && pt->y >= r[1] && pt->y < r[1] + r[3])
 			return i;
 	}
