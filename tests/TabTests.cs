@@ -46,7 +46,9 @@ public class TabTests
 		Shell.WaitFor(() => shell.Texts().Length > count, "the new-tab image's tab");
 
 		string path = Shell.Unique("run");
-		IntPtr hWnd = shell.Form.RunExec(shell.Form.theExe[0].ToString(), path, true);
+		// On the UI thread, as ApplicationControl.Start calls it: the windows thread adopts the
+		// window after it has been found.
+		IntPtr hWnd = shell.On(() => shell.Form.RunExec(shell.Form.theExe[0].ToString(), path, true));
 		Assert.NotEqual(IntPtr.Zero, hWnd);
 		Shell.WaitFor(() => shell.Page(path) != null, "RunExec's tab");
 		string[] texts = shell.Texts();
