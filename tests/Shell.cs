@@ -129,6 +129,8 @@ public class Shell : IDisposable
 		});
 		foreach (IntPtr hWnd in TopLevelExplorers())
 			PostMessage(hWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+		// A window set free lies over the tabs until it has gone.
+		WaitFor(() => TopLevelExplorers().Count == 0, "the free explorer windows to close");
 		Form1.arClosedPaths.Clear();
 		Cursor.Position = On(() => Tabs.PointToScreen(new Point(Tabs.Width / 2, Tabs.Height / 2)));
 	}
