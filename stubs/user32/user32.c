@@ -29,13 +29,23 @@ typedef int (*WNDENUMPROC)(HWND hwnd, intptr_t lParam);
 
 static Display *dpy;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static XErrorHandler previous_handler;
+
+/* A window that goes while it is asked about is no window: errors on this connection are
+ * dropped, and those on Mono's own go on to its handler. */
+static int on_error(Display *display, XErrorEvent *error)
+{
+	return display == dpy ? 0 : previous_handler(display, error);
+}
 
 /* Takes the lock and hands out the one connection, opened on first use. */
 static Display *x_begin(void)
 {
 	pthread_mutex_lock(&lock);
-	if (!dpy)
+	if (!dpy) {
 		dpy = XOpenDisplay(NULL);
+		previous_handler = XSetErrorHandler(on_error);
+	}
 	return dpy;
 }
 
@@ -358,7 +368,8 @@ int EnumChildWindows(HWND parent, WNDENUMPROC callback, intptr_t lParam)
 	return 1;
 }
 
-/* The input-focus window; when focus follows the pointer, the window under the pointer. */
+/* The input-focus window; when focus follows the pointer (also where it is the root window, as
+ * after a focused menu has gone), the window under the pointer. */
 HWND GetForegroundWindow(void)
 {
 	Window focus, root, child;
@@ -369,7 +380,7 @@ HWND GetForegroundWindow(void)
 	x_begin();
 	XGetInputFocus(dpy, &focus, &revert);
 	hwnd = (HWND)focus;
-	if (focus == None || focus == PointerRoot) {
+	if (focus == None || focus == PointerRoot || focus == DefaultRootWindow(dpy)) {
 		XQueryPointer(dpy, DefaultRootWindow(dpy), &root, &child, &x, &y, &wx, &wy, &mask);
 		hwnd = window_at(x, y);
 	}
