@@ -39,10 +39,11 @@ public class Favourites : Form
 			return;
 		foreach (string line in File.ReadAllLines(DataFile))
 		{
-			string[] fields = line.TrimStart('\t').Split('\t');
+			string entry = line.TrimStart('\t');
+			string[] fields = entry.Split('\t');
 			TreeNodeCollection nodes = treeView1.Nodes;
 			// A line one level deeper than the one before goes under the last node of that level.
-			for (int level = line.Length - line.TrimStart('\t').Length; level > 0 && nodes.Count > 0; level--)
+			for (int level = line.Length - entry.Length; level > 0 && nodes.Count > 0; level--)
 				nodes = nodes[nodes.Count - 1].Nodes;
 			nodes.Add(fields[0]).Tag = fields.Length > 1 ? fields[1] : "";
 		}
