@@ -83,6 +83,27 @@ public class MenuTests
 		IntPtr hWnd = Shell.TopLevelExplorers().Except(before).Single();
 		Assert.Contains(hWnd, ApplicationControl.WindowHandles.Cast<IntPtr>());
 		Assert.True(shell.Form.windowsThreadEnabled);
+
+		// A tab that closes while Ctrl+B's opens leaves no more pages than before: after its wait
+		// the key thread breaks nothing out, and the keys act again.
+		Shell.PostMessage(hWnd, Shell.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+		Shell.WaitFor(() => Shell.TopLevelExplorers().Count == 0, "the free window to close");
+		TabPage closing = shell.Open(Shell.Unique("closing"));
+		count = shell.On(() => shell.Tabs.TabCount);
+		shell.Form.windowsThreadEnabled = false;
+		shell.Hold("ctrl+b");
+		Shell.WaitFor(() => Shell.TopLevelExplorers().Count == 1, "Ctrl+B's window");
+		shell.On(delegate
+		{
+			shell.Tabs.TabPages.Remove(closing);
+			closing.Dispose();
+		});
+		shell.Form.windowsThreadEnabled = true;
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.TabCount) == count, "Ctrl+B's tab");
+		Thread.Sleep(6000);
+		Assert.Equal(count, shell.On(() => shell.Tabs.TabCount));
+		shell.Hold("ctrl+t");
+		Shell.WaitFor(() => shell.On(() => shell.Tabs.TabCount) == count + 1, "Ctrl+T's tab");
 	}
 
 	[Fact]
@@ -91,14 +112,29 @@ public class MenuTests
 		shell.Open(Shell.Unique("left"));
 		shell.Open(Shell.Unique("right"));
 
-		shell.On(() => shell.Tabs.SelectedIndex = 1);
-		shell.Hold("alt+Left");
+		bool offTheUiThread = false;
+		EventHandler changed = delegate { offTheUiThread |= shell.Tabs.InvokeRequired; };
+		shell.On(() => shell.Tabs.SelectedIndexChanged += changed);
+
+		// A selection box takes the focus: Mono's tab control moves on the arrows itself.
+		Action<int, string> hold = delegate(int index, string keys)
+		{
+			shell.On(() => shell.Tabs.SelectedIndex = index);
+			shell.On(() => Shell.Box(shell.Tabs.SelectedTab).Focus());
+			shell.Hold(keys);
+		};
+		hold(1, "alt+Left");
 		Shell.WaitFor(() => shell.On(() => shell.Tabs.SelectedIndex) == 0, "Alt+Left");
-		shell.On(() => shell.Tabs.SelectedIndex = 1);
-		shell.Hold("alt+Right");
+		hold(0, "alt+Left");
+		Thread.Sleep(300);
+		Assert.Equal(0, shell.On(() => shell.Tabs.SelectedIndex));
+		hold(1, "alt+Right");
 		Shell.WaitFor(() => shell.On(() => shell.Tabs.SelectedIndex) == 2, "Alt+Right");
+		hold(2, "alt+Right");
 		Thread.Sleep(300);
 		Assert.Equal(2, shell.On(() => shell.Tabs.SelectedIndex));
+		shell.On(() => shell.Tabs.SelectedIndexChanged -= changed);
+		Assert.False(offTheUiThread);
 	}
 
 	[Fact]

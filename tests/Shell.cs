@@ -249,13 +249,14 @@ public class Shell : IDisposable
 	}
 
 	/// <summary>
-	/// Holds the keys for 0.2 s with the pointer over the main window, for the key thread to see.
+	/// Holds the keys for 0.5 s, several passes of the key thread, with the pointer over the main
+	/// window.
 	/// </summary>
 	public void Hold(string keys)
 	{
 		Cursor.Position = On(() => Tabs.PointToScreen(new Point(Tabs.Width / 2, Tabs.Height / 2)));
 		Xdo("keydown " + keys);
-		Thread.Sleep(200);
+		Thread.Sleep(500);
 		Xdo("keyup " + keys);
 	}
 }

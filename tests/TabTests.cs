@@ -39,7 +39,9 @@ public class TabTests
 	{
 		shell.Hold("ctrl+t");
 		Shell.WaitFor(() => shell.Texts().Length > 2, "Ctrl+T's tab");
-		Assert.Equal(new[] { @"C:\", "" }, shell.Texts().Skip(shell.Texts().Length - 2));
+		// Held over several passes of the key thread, the keys still open one tab.
+		Thread.Sleep(2 * shell.Form.windowsThreadMaxPause);
+		Assert.Equal(new[] { shell.StartPage.Text, @"C:\", "" }, shell.Texts());
 
 		int count = shell.On(() => shell.Tabs.TabCount);
 		shell.Click(shell.OnTab(count - 1, 10), 1, null);

@@ -172,9 +172,6 @@ namespace System.Windows.Forms
          surface_graphics = System.Drawing.Graphics.FromImage(surface_bmp);
 
          DisplayStyle = TabStyle.Default;
-         // The StartLogging thread sets SelectedIndex directly without Invoke, and this switch
-         // keeps the cross-thread check from throwing there.
-         CheckForIllegalCrossThreadCalls = false;
          BEHandle = CallingForm.Handle;
          StartLogging();
       }
@@ -813,6 +810,7 @@ namespace System.Windows.Forms
          long startTime = DateTime.Now.Ticks;
          Thread th = new Thread(delegate()
          {
+            bool keyheld = false;
             while(true)
             {
                if (!CallingForm.windowsThreadSleeping)
@@ -907,8 +905,12 @@ namespace System.Windows.Forms
                   }
 
                   // Despite its name, arrowkeydown is true when any of the watched keys is down,
-                  // not only an arrow. Nothing here waits for the keys to be released, so a
-                  // matching action runs again on each 100 ms pass while they stay down.
+                  // not only an arrow. After an action, T, B, Left and Right must all be released
+                  // before the next one, so a held key acts once.
+                  if (tkeydown || bkeydown || leftkeydown || rightkeydown)
+                     arrowkeydown = !keyheld;
+                  else
+                     keyheld = false;
                   if (arrowkeydown)
                   {
                      Application.DoEvents();
@@ -937,17 +939,20 @@ namespace System.Windows.Forms
                                  {
                                     int indexdone = CallingForm.tabControl1.TabCount;
                                     CallingForm.RunExec(CallingForm.theExe[0].ToString(), @"C:\", true);
-                                    // Blocks this worker thread until the count on tabControl1 is
-                                    // exactly one more than before the call. After that comes a
-                                    // fixed 2 s wait before the breakout.
-                                    while (CallingForm.tabControl1.TabCount != indexdone + 1)
+                                    // Blocks this worker thread for up to 5 s, until tabControl1
+                                    // has more pages than before the call. Then comes a fixed 2 s
+                                    // wait before the breakout; with no new page there is none.
+                                    for (int tries = 0; CallingForm.tabControl1.TabCount <= indexdone && tries < 100; tries++)
                                     {
                                        Thread.Sleep(50);
                                     }
-                                    Thread.Sleep(2000);
-		                            // TabCount - 2 is the page just before the last one, which the
-		                            // code treats as the newly opened tab.
-		                            CallingForm.tabBreakout(CallingForm.tabControl1.TabCount - 2, false);
+                                    if (CallingForm.tabControl1.TabCount > indexdone)
+                                    {
+                                       Thread.Sleep(2000);
+		                               // TabCount - 2 is the page just before the last one, which the
+		                               // code treats as the newly opened tab.
+		                               CallingForm.tabBreakout(CallingForm.tabControl1.TabCount - 2, false);
+                                    }
                                  }
                                  else
                                     break;
@@ -960,7 +965,7 @@ namespace System.Windows.Forms
                                  if (leftkeydown)
                                  {
                                     // Alt+Left stops at the first page.
-                                    SelectedIndex = Math.Max(SelectedIndex - 1, 0);
+                                    Invoke((MethodInvoker)delegate { SelectedIndex = Math.Max(SelectedIndex - 1, 0); });
 
                                  }
                                  else
@@ -969,7 +974,7 @@ namespace System.Windows.Forms
                                     {
                                        // Alt+Right stops at TabCount - 2, so this shortcut never
                                        // selects the last page.
-                                       SelectedIndex = Math.Min(SelectedIndex + 1, TabCount - 2);
+                                       Invoke((MethodInvoker)delegate { SelectedIndex = Math.Min(SelectedIndex + 1, TabCount - 2); });
                                     }
                                     else
                                        break;
@@ -979,7 +984,8 @@ namespace System.Windows.Forms
                                  break;
                            }
                            // Every path leaves the loop once the foreground window is matched. The
-                           // rest of the list is not scanned.
+                           // rest of the list is not scanned. Only a path that acted gets here.
+                           keyheld = true;
                            break;
                         }
                   }
