@@ -726,7 +726,8 @@ namespace System.Windows.Forms
 
       protected override void OnDragDrop(DragEventArgs drgevent)
       {
-         Point aPoint = Control.MousePosition;
+         // Client coordinates, as mDownPoint is.
+         Point aPoint = PointToClient(Control.MousePosition);
          base.OnDragDrop(drgevent);
          if (drgevent.Data.GetDataPresent(typeof(TabPage)))
          {
@@ -1425,6 +1426,7 @@ namespace System.Windows.Forms
                            this.deleteTabToolStripMenuItem.Name = "deleteTabToolStripMenuItem";
                            this.deleteTabToolStripMenuItem.Size = new System.Drawing.Size(136, 22);
                            this.deleteTabToolStripMenuItem.Text = "Close Selected Tabs";
+                           this.deleteTabToolStripMenuItem.Click -= new System.EventHandler(this.deleteTabToolStripMenuItem_Click);
                            this.deleteTabToolStripMenuItem.Click += new System.EventHandler(this.deleteTabToolStripMenuItem_Click);
                            contextMenuStrip1.Items.Add(this.deleteTabToolStripMenuItem);
                         }
@@ -1563,6 +1565,7 @@ namespace System.Windows.Forms
                Graphics g = Graphics.FromImage(backgroundImage_bmp);
                g.Clear(Color.Transparent);
                this.PaintTransparentBackground(g, ClientRectangle);
+               g.Dispose();
             }
 
             backbuffer_graphics.Clear(Color.Transparent);
