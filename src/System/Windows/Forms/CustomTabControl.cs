@@ -818,13 +818,13 @@ namespace System.Windows.Forms
                {
                   short pKeyState;
                   string st;
-                  bool defkeydown = false;
+                  bool ctrlkeydown = false;
                   bool tkeydown = false;
                   bool bkeydown = false;
                   bool leftkeydown = false;
                   bool rightkeydown = false;
                   bool altkeydown = false;
-                  bool arrowkeydown = false;
+                  bool anykeydown = false;
 
                   pKeyState = NativeMethods.GetAsyncKeyState((int)Keys.ControlKey);
                   st = Convert.ToString(pKeyState, 2);
@@ -835,8 +835,8 @@ namespace System.Windows.Forms
                   // and is rejected by the length test.
                   if (st[0] == '1' && (st.Length != 1))
                   {
-                     defkeydown = true;
-                     arrowkeydown = true;
+                     ctrlkeydown = true;
+                     anykeydown = true;
                   }
                   else
                   {
@@ -847,7 +847,7 @@ namespace System.Windows.Forms
                   if (st[0] == '1' && (st.Length != 1))
                   {
                      tkeydown = true;
-                     arrowkeydown = true;
+                     anykeydown = true;
                   }
                   else
                   {
@@ -858,7 +858,7 @@ namespace System.Windows.Forms
                   if (st[0] == '1' && (st.Length != 1))
                   {
                      bkeydown = true;
-                     arrowkeydown = true;
+                     anykeydown = true;
                   }
                   else
                   {
@@ -869,7 +869,7 @@ namespace System.Windows.Forms
                   if (st[0] == '1' && (st.Length != 1))
                   {
                      leftkeydown = true;
-                     arrowkeydown = true;
+                     anykeydown = true;
                   }
                   else
                   {
@@ -880,7 +880,7 @@ namespace System.Windows.Forms
                   if (st[0] == '1' && (st.Length != 1))
                   {
                      rightkeydown = true;
-                     arrowkeydown = true;
+                     anykeydown = true;
                   }
                   else
                   {
@@ -891,7 +891,7 @@ namespace System.Windows.Forms
                   if (st[0] == '1' && (st.Length != 1))
                   {
                      altkeydown = true;
-                     arrowkeydown = true;
+                     anykeydown = true;
                   }
                   else
                   {
@@ -902,22 +902,20 @@ namespace System.Windows.Forms
                   if (st[0] == '1' && (st.Length != 1))
                   {
                      altkeydown = true;
-                     arrowkeydown = true;
+                     anykeydown = true;
                   }
 
-                  // Despite its name, arrowkeydown is true when any of the watched keys is down,
-                  // not only an arrow. After an action, T, B, Left and Right must all be released
-                  // before the next one, so a held key acts once.
+                  // anykeydown is true when any of the watched keys is down. After an action, T, B,
+                  // Left and Right must all be released before the next one, so a held key acts once.
                   if (tkeydown || bkeydown || leftkeydown || rightkeydown)
-                     arrowkeydown = !keyheld;
+                     anykeydown = !keyheld;
                   else
                      keyheld = false;
-                  if (arrowkeydown)
+                  if (anykeydown)
                   {
                      Application.DoEvents();
 
-                     System.Collections.ArrayList windows = new System.Collections.ArrayList();
-                     windows = GetAllWindows(BEHandle);
+                     System.Collections.ArrayList windows = GetAllWindows(BEHandle);
                      // Shortcuts act only when the foreground window is this shell's main window
                      // or one of its child windows. The main handle goes first because
                      // EnumChildWindows reports children only.
@@ -926,9 +924,9 @@ namespace System.Windows.Forms
                      IntPtr handle = NativeMethods.GetForegroundWindow();
 
                      foreach (IntPtr ptr in windows)
-                        if (((IntPtr)ptr) == handle)
+                        if (ptr == handle)
                         {
-                           if (defkeydown)
+                           if (ctrlkeydown)
                            {
                               if (tkeydown)//Defaulttab
                               {
