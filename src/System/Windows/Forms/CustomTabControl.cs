@@ -186,15 +186,15 @@ namespace System.Windows.Forms
                     {
                        try
                        {
-                          double thing = 0;
-                          string thetext = CallingForm.lblBrakes.Text.Trim();
-                          if (Double.TryParse(thetext, out thing))
+                          double brakesValue = 0;
+                          string brakesText = CallingForm.lblBrakes.Text.Trim();
+                          if (Double.TryParse(brakesText, out brakesValue))
                           {
                              // The label's number is truncated, then scaled by 0.1 and clamped to
                              // the form's min/max pause. For example, "1505.7" gives 1505, then
                              // 150. Text that does not parse leaves the pause unchanged, and an
                              // exception resets it to the minimum.
-                             Spause = (int)((int)thing * .1f);
+                             Spause = (int)((int)brakesValue * .1f);
                              if (Spause < CallingForm.windowsThreadMinPause)
                                 Spause = CallingForm.windowsThreadMinPause;
                              if (Spause > CallingForm.windowsThreadMaxPause)
@@ -511,7 +511,7 @@ namespace System.Windows.Forms
       {
          get
          {
-            IntPtr colHandlder = new IntPtr();
+            IntPtr windowUnderPointer = new IntPtr();
             Point pt = Control.MousePosition;
             MouseButtons mb = MouseButtons;
             NativeMethods.TCHITTESTINFO hittestInfo = new NativeMethods.TCHITTESTINFO(PointToClient(pt));
@@ -529,8 +529,8 @@ namespace System.Windows.Forms
                // a drag has that effect.
                if (mb == MouseButtons.Left)
                {
-                  colHandlder = WindowFromPhysicalPoint(pt);
-                  CallingForm.OnFormBorderHoveringOverTab(this, index, pt, mb, colHandlder);
+                  windowUnderPointer = WindowFromPhysicalPoint(pt);
+                  CallingForm.OnFormBorderHoveringOverTab(this, index, pt, mb, windowUnderPointer);
                }
                return index;
             }
@@ -1002,8 +1002,8 @@ namespace System.Windows.Forms
       protected override void OnFontChanged(EventArgs e)
       {
          // Create proper fonts for text rendering
-         IntPtr hWnd = this.Font.ToHfont();
-		   NativeMethods.SendMessage(this.Handle, 0x0030, hWnd, (IntPtr)(-1));
+         IntPtr hFont = this.Font.ToHfont();
+		   NativeMethods.SendMessage(this.Handle, 0x0030, hFont, (IntPtr)(-1));
 		   NativeMethods.SendMessage(this.Handle, 0x001D, IntPtr.Zero, IntPtr.Zero);
          base.UpdateStyles();
 
@@ -1448,7 +1448,7 @@ namespace System.Windows.Forms
 
       protected override void OnMouseClick(MouseEventArgs e)
       {
-         int index = MouseClickMethod(false, e);
+         MouseClickMethod(false, e);
          base.OnMouseClick(e);
          // ServiceMouseClicks starts false, so MouseClickMethod does nothing for a click until the
          // flag has been set. From the first click on it stays true.
@@ -1682,7 +1682,7 @@ namespace System.Windows.Forms
 
 
       /// <summary>
-      /// Fırst the background (tab + page).
+      /// First the background (tab + page).
       /// </summary>
       private void PaintTabBackground(int index, Graphics graphics)
       {
