@@ -156,8 +156,6 @@ public class ApplicationControl : Panel
 	public void Start(string strPath, bool nonExplorer, IntPtr nonExplorerWin)
 	{
 		IntPtr hwnd;
-		UInt32 procId;
-		long Style;
 		IntPtr ctlWin;
 
 		if (this.isInitialized == false) {
@@ -180,13 +178,10 @@ public class ApplicationControl : Panel
 				appControlHandle = this.Handle;
 
 				procId = 0;
-				this.procId = procId;
 
 				isBreakout = false;
 
-				Style = (long)GetWindowLong(appWin, GWL_STYLE);
-
-				previousStyle = (IntPtr)Style;
+				previousStyle = GetWindowLong(appWin, GWL_STYLE);
 
 				try {
 					hwnd = GetParent(appWin);
